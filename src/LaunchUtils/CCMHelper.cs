@@ -2,6 +2,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 
 using Lanrora.LaunchUtils;
+using Lanrora.LaunchUtils.CCM;
 using Lanrora.Logger;
 
 namespace LaunchUtils;

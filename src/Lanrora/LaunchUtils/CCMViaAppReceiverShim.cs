@@ -1,3 +1,4 @@
+using Lanrora.LaunchUtils.CCM;
 using System.Runtime.InteropServices;
 
 namespace Lanrora.LaunchUtils
@@ -5,7 +6,7 @@ namespace Lanrora.LaunchUtils
     /// <summary>
     /// Exported functions of the CCM Via App Receiver Shim.
     /// </summary>
-    static class CCMViaAppReceiverShim
+    static class CCMViaAppReceiver
     {
         /// <summary>
         /// Cdecl must match the export; with a mismatched convention the stack is cleaned up
@@ -26,7 +27,11 @@ namespace Lanrora.LaunchUtils
             [MarshalAs(UnmanagedType.LPWStr)]
             string icaContents,
             [MarshalAs(UnmanagedType.LPWStr)]
-            string transactionId);
+            string transactionId,
+            out int sessionId,
+            [In] NameValuePair[] clParams,
+            int clParamCount,
+            bool leaseFallback);
 
         /// <summary>
         /// Field order and the Sequential layout form the native struct that CCMICALaunchEx reads,
@@ -59,7 +64,11 @@ namespace Lanrora.LaunchUtils
         /// </summary>
         [DllImport("ReceiverShim.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern int CCMICALaunchEx(
-            ref ICALaunchExParams icaLaunchExParams);
+            ref ICALaunchExParams icaLaunchExParams,
+            ref int sessionId,
+            [In] NameValuePair[] clParams,
+            int clParamCount,
+            bool leaseFallback);
 
         [DllImport("ReceiverShim.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern int CCMExit();
@@ -99,5 +108,35 @@ namespace Lanrora.LaunchUtils
             string cmSdkDllPath);
 
         #endregion
+
+        /// <summary>
+        /// Sets the Azure AD sign-on details on a session.
+        /// </summary>
+        [DllImport("ReceiverShim.dll", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int CCMSetSessionAttributes(
+            [MarshalAs(UnmanagedType.LPWStr)]
+            string cmSdkDllPath,
+            int sessionId,
+            [MarshalAs(UnmanagedType.LPWStr)]
+            string deviceId,
+            [MarshalAs(UnmanagedType.LPWStr)]
+            string transactionId,
+            [MarshalAs(UnmanagedType.LPWStr)]
+            string accessToken,
+            [MarshalAs(UnmanagedType.LPWStr)]
+            string aadNonce);
+
+        /// <summary>
+        /// Gives back the session's attributes as two native arrays of count UTF-16 string
+        /// pointers, names and values, owned by the shim.
+        /// </summary>
+        [DllImport("ReceiverShim.dll", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern int CCMGetSessionAttributes(
+            [MarshalAs(UnmanagedType.LPWStr)]
+            string cmSdkDllPath,
+            int sessionId,
+            out int count,
+            out IntPtr nameAttributes,
+            out IntPtr valueAttributes);
     }
 }

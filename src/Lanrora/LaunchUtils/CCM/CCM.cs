@@ -342,7 +342,7 @@ public static class CCM
 			args.deviceId = Config.deviceId;
 		}
 		Tracer.AADSSO.Trace($"TransactionID:{transactionId}. In HandleAADSSOnEvent. CCMSessionId={args.ccmSessionId}, DeviceId={args.deviceId}");
-		long result = SetSessionAttribute(Config.CitrixICAPath, args.ccmSessionId, args.deviceId, transactionId, accessToken, aadNonce);
+		long result = SetSessionAttribute(Config.ObrotroICAPath, args.ccmSessionId, args.deviceId, transactionId, accessToken, aadNonce);
 		Tracer.AADSSO.Trace($"SetSessionAttribute() called. Result = {result}");
 	}
 

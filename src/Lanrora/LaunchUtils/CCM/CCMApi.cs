@@ -146,7 +146,32 @@ namespace Lanrora.LaunchUtils.CCM
         CCMSessionState_Disconnect,
         CCMSessionState_LastSharedSessionDisconnect,
         CCMSessionState_SessionSharingForceLogoff,
-        CCMSessionState_Terminate
+        CCMSessionState_Terminate,
+        CCMSessionStateEvent_ACRReconnected,
+        CCMSessionStateEvent_ACRReconnectFailed,
+        CCMSessionStateEvent_ACRReconnecting,
+        CCMSessionStateEvent_CGPDisconnect,
+        CCMSessionStateEvent_CGPReconnect,
+        CCMSessionStateEvent_ConnectFailed,
+        CCMSessionStateEvent_Connecting,
+        CCMSessionStateEvent_Displayed,
+        CCMSessionStateEvent_FullScreen,
+        CCMSessionStateEvent_Initialized,
+        CCMSessionStateEvent_InvalidLicense,
+        CCMSessionStateEvent_LogOn,
+        CCMSessionStateEvent_LogOnFailed,
+        CCMSessionStateEvent_PublishedAppLaunchFailed,
+        CCMSessionStateEvent_RefusedByEarlyAuthentication,
+        CCMSessionStateEvent_ResolvingApp,
+        CCMSessionStateEvent_SeamlessMode,
+        CCMSessionStateEvent_UserCancelled,
+        CCMSessionStateEvent_Created,
+        CCMSessionStateEvent_Terminated,
+        CCMSessionStateEvent_PublishedAppLaunched,
+        CCMSessionStateEvent_Connected,
+        CCMSessionStateEvent_TerminateRequestedByVDA,
+        CCMSessionStateEvent_SessionFinalTerminate,
+        CCMSessionStateEvent_BeginSessionReconnect
     }
 
     /// <summary>

@@ -1,14 +1,10 @@
-using CCMInterface;
-using Lanrora.Client;
 using Lanrora.LaunchUtils.CCM;
 using Lanrora.LaunchUtils.PersistentICA;
 using Lanrora.LaunchUtils.Reconnection;
-using Lanrora.LaunchUtils.WfClient;
 using Lanrora.Model;
 using Lanrora.Logger;
 using LaunchUtils;
 using LaunchUtils.Launcher;
-using LaunchUtils.RemoteCache;
 using LaunchUtils.Reconnection;
 using System;
 using System.Collections.Generic;

@@ -40,9 +40,9 @@ public class InMemoryICALauncher : ICALauncherBase
 		{
 			if (Config.ICALaunchMethod == ICALaunchMethod.CCM)
 			{
-				Tracer.Launch.Trace(TraceKind.Launch, "Launching CCM ICA client  dllpath={0}, cmdLine={1}, url={2}, transactionId={3}", Config.CitrixICAPath, cmdLine_, url, transactionId);
+				Tracer.Launch.Trace(TraceKind.Launch, "Launching CCM ICA client  dllpath={0}, cmdLine={1}, url={2}, transactionId={3}", Config.ObrotroICAPath, cmdLine_, url, transactionId);
 				Tracer.Launch.AOLogUserActivityInfo($"{Config.SupportabilityPrefix}{Config.SupportabilityLaunch} TransactionId - {transactionId}. Talking to Session Manager for session launch");
-				int result = CCM.CCM.LaunchEx(Config.CitrixICAPath, icaContents_, cmdLine_, url, originalIcaContents_, transactionId, out sessionId, clArguments_);
+				int result = CCM.CCM.LaunchEx(Config.ObrotroICAPath, icaContents_, cmdLine_, url, originalIcaContents_, transactionId, out sessionId, clArguments_);
 				if (result == 0)
 				{
 					Tracer.Launch.Trace(TraceKind.Launch, "Launch completed");

@@ -1,14 +1,9 @@
-using LaunchUtils.RemoteCache;
 using Lanrora.LaunchUtils.PersistentICA;
 using Lanrora.Model;
 using Lanrora.Logger;
 using Lanrora.LaunchUtils.CCM;
-using Lanrora.Client;
-using Lanrora.LaunchUtils.WfClient;
-using CCMInterface;
 using LaunchUtils.Reconnection;
 using LaunchUtils.Launcher;
-using static LaunchUtils.Launcher.ICAParamParser;
 using Lanrora.LaunchUtils.Reconnection;
 
 namespace Lanrora.LaunchUtils.PersistentICA
