@@ -19,7 +19,7 @@ public class HostTests
         CCM.LogoffAllSessions(TestSetup.SdkPath);
     }
 
-    public static int Launch(string ica, ICALauncherType type = ICALauncherType.File, TestStore resource = null, string fileLocation = null)
+    public static int Launch(string ica, ICALauncherType type = ICALauncherType.File, Lanrora.Model.IResource resource = null, string fileLocation = null)
     {
         var launcher = LauncherFactory.GetICALauncher(type);
         launcher.PrepareICA(new LauncherContext { Content = ica, OriginalIcaContent = ica, FileLocation = fileLocation });

@@ -219,6 +219,7 @@ namespace Lanrora.LaunchUtils.Launcher
                         clArguments_,
                         cmdLine_
                     );
+                    Reconnection.ReconnectionManager.Instance.StoreSessionContext(sessionId, url, transactionId, optResource, originalIcaContents_, icaFilePath_, clArguments_, cmdLine_);
                     Tracer.Launch.Trace($"Stored session context for SessionId: {sessionId}, TransactionId: {transactionId}");
                 }
 

@@ -580,17 +580,17 @@ namespace Lanrora.LaunchUtils.Launcher
                     Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: retrying due to RetryException with key: {0}, reason: {1} ", retry.retryKey, retry.retryReason);
                     if (retry.retryReason != null && retry.retryReason.Equals(RETRY_REASON_AWAITING_REGISTRATION, StringComparison.OrdinalIgnoreCase))
                     {
-                        icaFetchContext.UpdateLaunchBox(icaFetchContext.LaunchId, CommonResource.LaunchProgressUI_SettingUp,
+                        icaFetchContext.UpdateLaunchBox?.Invoke(icaFetchContext.LaunchId, CommonResource.LaunchProgressUI_SettingUp,
                             (uint)Progress.AwaitingRegistration, CommonResource.LaunchProgressUI_AwaitingRegistration,true);
                     }
                     else if (retry.retryReason != null && retry.retryReason.Equals(RETRY_POWERING_ON, StringComparison.OrdinalIgnoreCase))
                     {
-                        icaFetchContext.UpdateLaunchBox(icaFetchContext.LaunchId, CommonResource.LaunchProgressUI_SettingUp,
+                        icaFetchContext.UpdateLaunchBox?.Invoke(icaFetchContext.LaunchId, CommonResource.LaunchProgressUI_SettingUp,
                             (uint)Progress.PoweredOnDesktop, CommonResource.LaunchProgressUI_PoweringOnDesktop,true);
                     }
                     else
                     {
-                        icaFetchContext.UpdateLaunchBox(icaFetchContext.LaunchId, CommonResource.LaunchProgressUI_SettingUp,
+                        icaFetchContext.UpdateLaunchBox?.Invoke(icaFetchContext.LaunchId, CommonResource.LaunchProgressUI_SettingUp,
                             (uint)Progress.PoweredOnDesktop, CommonResource.LaunchProgressUI_RetrievingICAFile,true);
                     }
                 }

@@ -66,6 +66,7 @@ public class InMemoryICALauncher : ICALauncherBase
 			if (sessionId != 0)
 			{
 				ReconnectionManager.Instance.StoreSessionContext(sessionId, url, transactionId, optResource, originalIcaContents_, "", clArguments_, cmdLine_);
+				Reconnection.ReconnectionManager.Instance.StoreSessionContext(sessionId, url, transactionId, optResource, originalIcaContents_, "", clArguments_, cmdLine_);
 				Tracer.Launch.Trace($"Stored session context for SessionId: {sessionId}, TransactionId: {transactionId}");
 			}
 
