@@ -82,21 +82,17 @@ public class HostTests
     [InlineData(ICALaunchMethod.WfcrunPath, "{0} /param:-x")]
     public void FileLaunchThroughAClientProgram_StartsItWithTheFile(ICALaunchMethod method, string expected)
     {
-        string folder = Directory.CreateTempSubdirectory("launchutils-client").FullName;
-        string client = Path.Combine(folder, "client.sh");
-        File.WriteAllText(client, $"#!/bin/sh\necho \"$@\" > {folder}/args.tmp\nmv {folder}/args.tmp {folder}/args\n");
-        File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Config.ICALaunchMethod = method;
-        Config.ObrotroICAPath = client;
-        string file = Path.Combine(folder, "launch.ica");
+        Config.ObrotroICAPath = TestSetup.ArgumentRecorder(out string recorded);
+        string file = Path.Combine(Path.GetDirectoryName(recorded), "launch.ica");
 
         var launcher = LauncherFactory.GetICALauncher(ICALauncherType.File);
         launcher.PrepareICA(new LauncherContext { Content = TestSetup.Ica, OriginalIcaContent = TestSetup.Ica, CmdLine = "-x", FileLocation = file });
         int sessionId = launcher.Launch("https://store.example.test/launch", "tx-1");
 
         Assert.Equal(-1, sessionId);
-        TestSetup.WaitFor(() => File.Exists(Path.Combine(folder, "args")));
-        Assert.Equal(string.Format(expected, file), File.ReadAllText(Path.Combine(folder, "args")).TrimEnd());
+        TestSetup.WaitFor(() => File.Exists(recorded));
+        Assert.Equal(string.Format(expected, file), File.ReadAllText(recorded).TrimEnd());
         Assert.Empty(Running());
     }
 

@@ -48,6 +48,19 @@ public static class TestSetup
         LaunchUtility.EUEMTimestamps = null;
     }
 
+    /// <summary>
+    /// A program that writes the arguments it is started with to the recorded file.
+    /// </summary>
+    public static string ArgumentRecorder(out string recorded)
+    {
+        string folder = Directory.CreateTempSubdirectory("launchutils-program").FullName;
+        string program = Path.Combine(folder, "record.sh");
+        recorded = Path.Combine(folder, "args");
+        File.WriteAllText(program, $"#!/bin/sh\necho \"$@\" > {recorded}.tmp\nmv {recorded}.tmp {recorded}\n");
+        File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return program;
+    }
+
     public static bool Traced(string text) => traceLines.Any(line => line.Contains(text));
 
     public static void WaitFor(Func<bool> condition)
