@@ -188,8 +188,8 @@ public class HostTests
 
         CCM.ccmsdk.SessionShareingEventReceived = false;
         Assert.Equal(sessionId, Launch(TestSetup.Ica));
-        TestSetup.WaitFor(() => CCM.ccmsdk.SessionShareingEventReceived);
-        Assert.True(TestSetup.Traced($"SessionId1: {sessionId}, SessionId2: {sessionId}"));
+        TestSetup.WaitFor(() => TestSetup.Traced($"SessionId1: {sessionId}, SessionId2: {sessionId}"));
+        Assert.True(CCM.ccmsdk.SessionShareingEventReceived);
 
         CCM.LogoffSession(sessionId);
         TestSetup.WaitFor(() => terminated == sessionId);
