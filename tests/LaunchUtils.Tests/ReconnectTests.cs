@@ -144,7 +144,7 @@ public class ReconnectTests
 
         public void Refresh(IProvider refreshed)
         {
-            Steps.Add("refresh");
+            Steps.Add(refreshed == Store ? "refresh" : "refresh without the store");
             resource = Store;
             Refreshed(new List<IProvider> { Store }, default, default);
         }

@@ -47,8 +47,8 @@ namespace LaunchUtils.Reconnection
                 // Step 1: Check if provider exists for store URL
                 IProvider provider = webToNativeAccountMigrationController.GetProvider(globalState, storeUrl, gatewayUrl);
                 
-                // A missing provider is migrated from the web account first; the refresh below
-                // then reuses this same provider variable.
+                // A missing provider is migrated from the web account first, and the migrated
+                // provider is the one the refresh below works on.
                 if (provider == null)
                 {
                     // Try to add provider if it doesn't exist
@@ -59,6 +59,7 @@ namespace LaunchUtils.Reconnection
                         Tracer.Launch.Error($"Failed to add provider for storeUrl '{storeUrl}' during GetResourceAsync.");
                         return null;
                     }
+                    provider = webToNativeAccountMigrationController.GetProvider(globalState, storeUrl, gatewayUrl);
                 }
 
                 // Step 2: Refresh provider if not already refreshed
