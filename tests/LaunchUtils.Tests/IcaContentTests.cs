@@ -37,7 +37,7 @@ public class IcaContentTests
         {
             Content = TestSetup.Ica,
             CmdLine = "/open C:\\docs\\a.txt",
-            StoreURL = "https://store.example.test/Citrix/Store",
+            StoreURL = "https://store.example.test/Store",
             StoreSR = "sr-1",
             Username = "alice",
             LaunchTime = "1700000000",
@@ -46,7 +46,7 @@ public class IcaContentTests
         });
 
         Assert.StartsWith("[Encoding]\r\nInputEncoding=UTF8\r\n\r\n[WFClient]\r\n", ica);
-        Assert.Contains("StoreURL=https://store.example.test/Citrix/Store\r\nStoreServiceRecordId=sr-1\r\nStoreUsername=alice\r\n", ica);
+        Assert.Contains("StoreURL=https://store.example.test/Store\r\nStoreServiceRecordId=sr-1\r\nStoreUsername=alice\r\n", ica);
         Assert.Contains("LongCommandLine=/open \\\\Client\\C:\\docs\\a.txt\r\n", ica);
         Assert.Contains("HideDesktopWindow=1\r\nLauncher=SSP\r\nSessionInitTime=1700000000\r\nLaunchCancelUrl=https://store.example.test/cancel\r\nLaunchReference=REF1", ica);
         Assert.Contains("Hotkey1Char=(none)", ica);
@@ -79,7 +79,7 @@ public class IcaContentTests
         string ica = PrepareToFile(new LauncherContext
         {
             Content = "[Encoding]\nInputEncoding=ISO8859_1\n\n[WFClient]\nUseLocalUserAndPassword=On\nEnableSSOnThruICAFile=On\n[App]\nAddress=vda\n",
-            StoreURL = "https://store.example.test/Citrix/Store",
+            StoreURL = "https://store.example.test/Store",
         });
 
         Assert.Equal("[Encoding]\nInputEncoding=UTF8\n\n[WFClient]\nUseLocalUserAndPassword=Off\nEnableSSOnThruICAFile=Off\n[App]\nAddress=vda\n", ica);
@@ -129,10 +129,14 @@ public class IcaContentTests
         Assert.Equal("dev-42", launcher.GetAzureDeviceId());
         Assert.True(launcher.IsAzureADLogonType());
         Assert.Equal(string.Empty, launcher.GetValueFromICA("Missing"));
-        Assert.Equal(string.Empty, launcher.GetValueFromICA("Last"));
+        Assert.Equal("tail", launcher.GetValueFromICA("Last"));
         Assert.True(CCM.IsCloudAccount("[App]\r\nIsCloudStore= TRUE\r\n"));
         Assert.False(CCM.IsCloudAccount("[App]\r\nIsCloudStore=false\r\n"));
         Assert.False(CCM.IsCloudAccount("[App]\r\n"));
+
+        launcher.PrepareICA(new LauncherContext { Content = "[WFClient]\nSSOnLogonType=AzureAD\nAzureDeviceId=dev-last", OriginalIcaContent = "" });
+        Assert.Equal("dev-last", launcher.GetAzureDeviceId());
+        Assert.Equal("dev-last", launcher.GetValueFromICA("AzureDeviceId"));
     }
 
     [Fact]

@@ -93,10 +93,8 @@ public class LeaseAndSignOnTests
     {
         var args = LeaseArgs();
         args.Remove("CL_CORRELATIONID");
-        var pairs = args.Select(a => new NameValuePair { Name = a.Key, Value = a.Value }).ToArray();
-        long clSessionId = 0;
 
-        Assert.Equal(0, CCM.LaunchViaCL(pairs.Length, pairs, ref clSessionId));
+        LaunchViaCL(args);
 
         TestSetup.WaitFor(() => resolutions.Count == 1);
         Assert.Equal(CLResolutionState.NotResolved, resolutions[0].state);

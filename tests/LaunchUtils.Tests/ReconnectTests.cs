@@ -74,6 +74,26 @@ public class ReconnectTests
     }
 
     [Fact]
+    public async Task FailedReconnect_TellsTheHostOnceWithTheReasonOfThePathThatFailed()
+    {
+        int noResource = HostTests.Launch(HostTests.App("D"));
+        TestSetup.CCMRaiseSessionStateEvent(noResource, BeginSessionReconnect);
+        TestSetup.WaitFor(() => TestSetup.Traced($"Reconnection failed for session: {noResource} using method")
+            && !SessionReconnectionManager.Instance.IsReconnectionInProgress(noResource));
+
+        int resourceNotFound = HostTests.Launch(HostTests.App("E"));
+        HybridReconnectionManager.Instance.RemoveSessionContext(resourceNotFound);
+        await HybridReconnectionManager.Instance.Reconnect(new AcrSrReconnectIpcMessage { SessionId = resourceNotFound, ResourceId = "{app9}" }, null, null, null, null, null);
+
+        Assert.True(TestSetup.Traced("Error in GetResourceAsync for resourceId '{app9}', storeUrl '': Object reference not set to an instance of an object.: System.NullReferenceException"));
+        foreach (int sessionId in new[] { noResource, resourceNotFound })
+        {
+            Assert.True(TestSetup.Traced($"notified reconnect failure for session: {sessionId}, Reason: No resource available"));
+            Assert.False(TestSetup.Traced($"notified reconnect failure for session: {sessionId}, Reason: Reconnection failed"));
+        }
+    }
+
+    [Fact]
     public async Task HybridReconnect_RelaunchesFromTheStoredContext()
     {
         var store = TestStore.Serving(HostTests.App("Word"));
@@ -127,7 +147,7 @@ public class ReconnectTests
         public Workspace(TestStore store)
         {
             Store = store;
-            store.ConfigURL = "https://store.example.test/Citrix/Store";
+            store.ConfigURL = "https://store.example.test/Store";
         }
 
         public IResource GetResourceByPublisherResourceId(string resourceId) => resourceId == "app1" ? resource : null;

@@ -19,7 +19,7 @@ public class TestStore : IICAProvider, IResource
 
     public static TestStore Serving(string ica) => new TestStore(() => ica);
 
-    public string ConfigURL { get; set; } = "https://store.example.test/Citrix/Store";
+    public string ConfigURL { get; set; } = "https://store.example.test/Store";
     public string ServiceRecordId => "sr-1";
     public string UserName => "alice";
     public bool IsCloudAccount() => false;

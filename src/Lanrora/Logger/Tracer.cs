@@ -43,6 +43,11 @@ namespace Lanrora.Logger
             Write(TraceKind.Error, message + ": " + ex);
         }
 
+        public void Error(string message, Exception ex)
+        {
+            Error(ex, message);
+        }
+
         public void AOLogUserActivityInfo(string message)
         {
             Write(TraceKind.Info, "UserActivity Info: " + message);

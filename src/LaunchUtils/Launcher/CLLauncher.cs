@@ -57,11 +57,10 @@ namespace LaunchUtils.Launcher
 
                 if (result == 0)
                 {
-                    // Assumes the correlation, resource key and sync folder keys are present; a
-                    // missing key throws here.
-                    Tracer.ConnectionLeasing.Trace(TraceKind.Verbose, $"{launchArgs["CL_CORRELATIONID"]}:Initiated {launchType} Launch for" +
-                        $"Resource Key - {launchArgs["CL_RESOURCEKEY"]}  with " +
-                        $"CL Sync Folder - {launchArgs["CL_CLSYNCFOLDER"]} " +
+                    // A missing correlation, resource key or sync folder key is traced as empty.
+                    Tracer.ConnectionLeasing.Trace(TraceKind.Verbose, $"{launchArgs.GetValueOrDefault("CL_CORRELATIONID")}:Initiated {launchType} Launch for" +
+                        $"Resource Key - {launchArgs.GetValueOrDefault("CL_RESOURCEKEY")}  with " +
+                        $"CL Sync Folder - {launchArgs.GetValueOrDefault("CL_CLSYNCFOLDER")} " +
                         $"and CL session id - {clSessionId.ToString()}");
                 }
                 else

@@ -184,7 +184,6 @@ namespace LaunchUtils.Reconnection
                 {
                     string reason = $"Reconnection failed for session: {sessionId} using method: {launchMethod}";
                     Tracer.Launch.Error(reason);
-                    NotifyReconnectFailed(sessionId, reason);
                 }
             }
             catch (Exception ex)

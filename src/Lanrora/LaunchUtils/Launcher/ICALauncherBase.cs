@@ -60,8 +60,7 @@ namespace Lanrora.LaunchUtils.Launcher
         {
             String azureDeviceId = string.Empty;
             // IndexOfEnd points just past "AzureDeviceId=", so the value runs from there to the
-            // line end. If the key is on the last line with no trailing separator,
-            // nextIndexOfParam is -1 and Substring throws.
+            // line end, or to the end of the contents when no separator follows.
             var indexOfParam = Lanrora.Utils.IndexOfEnd(icaContents_, "AzureDeviceId=");
             if (indexOfParam != -1)
             {
@@ -72,6 +71,10 @@ namespace Lanrora.LaunchUtils.Launcher
                 }
 
                 var nextIndexOfParam = icaContents_.IndexOf(lineSeparator, indexOfParam, StringComparison.Ordinal);
+                if (nextIndexOfParam == -1)
+                {
+                    nextIndexOfParam = icaContents_.Length;
+                }
                 azureDeviceId = icaContents_.Substring(indexOfParam, nextIndexOfParam - indexOfParam);
             }
 
@@ -79,9 +82,8 @@ namespace Lanrora.LaunchUtils.Launcher
         }
 
         /// <summary>
-        /// Returns the text after "key=" up to the line end, or an empty string when the key is
-        /// missing. A key on the last line with no line break makes Substring throw, and the catch
-        /// turns that into an empty string.
+        /// Returns the text after "key=" up to the line end, or to the end of the contents when no
+        /// line break follows, or an empty string when the key is missing.
         /// </summary>
         public string GetValueFromICA(string paramKey)
         {
@@ -98,6 +100,10 @@ namespace Lanrora.LaunchUtils.Launcher
                     }
 
                     var nextIndexOfParam = icaContents_.IndexOf(lineSeparator, indexOfParam, StringComparison.Ordinal);
+                    if (nextIndexOfParam == -1)
+                    {
+                        nextIndexOfParam = icaContents_.Length;
+                    }
                     value = icaContents_.Substring(indexOfParam, nextIndexOfParam - indexOfParam);
                 }
             }

@@ -247,11 +247,9 @@ namespace Lanrora.LaunchUtils.Reconnection
                 }
                 else
                 {
-                    // ReconnectViaICA has usually already notified on its own failure paths, so a
-                    // single failure can be reported twice.
+                    // ReconnectViaICA has already notified the reason on each of its failure paths.
                     string message = $"Reconnection failed for session: {sessionId} using method: {launchMethod}";
                     Tracer.Launch.Error(message);
-                    NotifyReconnectFailed(sessionId, message);
                 }
             }
             catch (Exception ex)
