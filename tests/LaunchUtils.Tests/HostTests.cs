@@ -67,8 +67,11 @@ public class HostTests
     }
 
     [Fact]
-    public void FileLaunch_TurnsAHostErrorIntoCCMErrorException()
+    public void FileLaunch_FailsWhenTheFileCannotBeWrittenAndTurnsAHostErrorIntoCCMErrorException()
     {
+        string notAFolder = Path.GetTempFileName();
+        Assert.ThrowsAny<IOException>(() => Launch(TestSetup.Ica, fileLocation: Path.Combine(notAFolder, "launch.ica")));
+
         Config.ObrotroICAPath = "/nonexistent/CCMSDK.dll";
 
         var error = Assert.Throws<CCMErrorException>(() => Launch(TestSetup.Ica));

@@ -70,10 +70,11 @@ public class IcaFetchTests
     }
 
     [Fact]
-    public void GetICAFileRetryLoop_RetriesOtherFailuresButStopsOnCancelAndOtherStoreErrors()
+    public void GetICAFileRetryLoop_StopsOnOtherFailuresCancelAndOtherStoreErrors()
     {
-        var flaky = new TestStore(() => throw new InvalidOperationException("glitch"), () => "[App]\n");
-        Assert.Equal("[App]\n", Fetch(flaky));
+        var failing = new TestStore(() => throw new InvalidOperationException("glitch"), () => "[App]\n");
+        Assert.Equal("glitch", Assert.Throws<InvalidOperationException>(() => Fetch(failing)).Message);
+        Assert.Equal(1, failing.Calls);
 
         var refusing = new TestStore(() => throw new CommsError(null, "denied") { ErrorId = "AccessDenied" });
         Assert.Equal("denied", Assert.Throws<CommsError>(() => Fetch(refusing)).Message);

@@ -40,6 +40,27 @@ public class ReconnectTests
     }
 
     [Fact]
+    public void SessionReconnect_DropsASecondRequestWhileTheFirstRuns()
+    {
+        var fetching = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var store = new TestStore(() => { fetching.Set(); release.Wait(); return HostTests.App("Word"); });
+        int sessionId = HostTests.Launch(HostTests.App("Word"), resource: store);
+        var manager = SessionReconnectionManager.Instance;
+
+        TestSetup.CCMRaiseSessionStateEvent(sessionId, BeginSessionReconnect);
+        Assert.True(fetching.Wait(TimeSpan.FromSeconds(10)));
+        TestSetup.CCMRaiseSessionStateEvent(sessionId, BeginSessionReconnect);
+        TestSetup.WaitFor(() => TestSetup.Traced($"Reconnection already in progress for session: {sessionId}"));
+        Thread.Sleep(100);
+
+        Assert.True(manager.IsReconnectionInProgress(sessionId));
+        release.Set();
+        TestSetup.WaitFor(() => !manager.IsReconnectionInProgress(sessionId));
+        Assert.Equal(1, store.Calls);
+    }
+
+    [Fact]
     public void SessionReconnect_WaitsOutAStoreThatAsksToRetry()
     {
         var store = new TestStore(

@@ -88,16 +88,13 @@ namespace LaunchUtils.Reconnection
         {
             Tracer.Launch.AOLogUserActivityInfo($"{Config.SupportabilityPrefix}{Config.SupportabilityLaunch} SR/ACR reconnect experience initiated. SessionId: {acrSrReconnectIpcMessage.SessionId}");
             
-            // Check if reconnection is already in progress
-            if (_activeReconnections.ContainsKey(acrSrReconnectIpcMessage.SessionId))
+            // Check if reconnection is already in progress, and mark it in progress in the same step
+            if (!_activeReconnections.TryAdd(acrSrReconnectIpcMessage.SessionId, DateTime.UtcNow))
             {
                 Tracer.Launch.Trace($"Reconnection already in progress for session: {acrSrReconnectIpcMessage.SessionId}");
                 return;
             }
 
-            // Check and add are separate steps, so two requests arriving together for one session
-            // can both pass.
-            _activeReconnections.TryAdd(acrSrReconnectIpcMessage.SessionId, DateTime.UtcNow);
             // Left null when a stored context exists, so ProcessReconnectRequest falls back to the
             // stored one.
             SessionReconnectContext sessionReconnectContext = null;

@@ -162,9 +162,21 @@ namespace Lanrora.LaunchUtils.CCM
             }
             return iReturn;
         }
+        /// <summary>
+        /// Called from the finalizer, so managed exceptions from the native call are logged and
+        /// mapped to 65523, as in Initialize.
+        /// </summary>
         public Int32 Uninitialize()
         {
-            return UnsafeNativeMethods.CCMUninitialize();
+            try
+            {
+                return UnsafeNativeMethods.CCMUninitialize();
+            }
+            catch (Exception e)
+            {
+                Tracer.Launch.Trace(e.ToString());
+                return 65523;
+            }
         }
 
         // This function will be called to process the client events.

@@ -24,7 +24,7 @@ namespace Lanrora.LaunchUtils.Launcher
         /// <summary>
         /// Writes icaContents_ to disk and stores the quoted path in icaFilePath_. An empty or
         /// blank filePath falls back to the cache directory and a random GUID name. Any failure is
-        /// only logged, so icaFilePath_ keeps its previous value (null on first use).
+        /// logged and rethrown, so no launch follows with a path that was not written.
         /// </summary>
         private void CreateICAFile(string filePath, bool isCallFromStorebrowse = false)
         {
@@ -101,6 +101,7 @@ namespace Lanrora.LaunchUtils.Launcher
             {
                 Tracer.Launch.Error("Failed to create ICAFile contents with Exception : " + ex.ToString());
                 LaunchUtility.logIcaError("Failed to create ICAFile contents with Exception : " + ex.ToString());
+                throw;
             }
         }
 
@@ -195,8 +196,9 @@ namespace Lanrora.LaunchUtils.Launcher
                         Tracer.Launch.Trace(TraceKind.Info, "Launching wfica client path={0} arg={1}", Config.ObrotroICAPath, icaFilePath_);
                         System.Diagnostics.Process.Start(Config.ObrotroICAPath, icaFilePath_);
                         break;
-                    // An unsupported method launches nothing, yet the code still stores the
-                    // context and raises the event with the incoming session id.
+                    // An unsupported method launches nothing, yet the code still raises the event
+                    // with the incoming session id, and stores the context when that id names a
+                    // session.
                     default:
                         Tracer.Launch.Trace(TraceKind.Error, "Attempted launch with unsupported ICALaunchMethod: {0}", Config.ICALaunchMethod);
                         break;
@@ -207,7 +209,7 @@ namespace Lanrora.LaunchUtils.Launcher
                 sessionIdResourceArgs.resource = optResource;
 
                 // Store session context for reconnection
-                if (sessionId != 0)
+                if (sessionId > 0)
                 {
                     ReconnectionManager.Instance.StoreSessionContext(
                         sessionId,

@@ -332,6 +332,10 @@ namespace Lanrora.LaunchUtils.Launcher
                             // none param already present in wfa group
                             var posEol = launcherContext.Content.IndexOf(separator, posNoneParam,
                                 StringComparison.Ordinal);
+                            if (posEol == -1)
+                            {
+                                posEol = launcherContext.Content.Length;
+                            }
                             launcherContext.Content = launcherContext.Content.Substring(0,
                                                               posNoneParam + hotkeyList[hotkeyIndex].Length) + "=(none)" +
                                                       launcherContext.Content.Substring(posEol);
@@ -506,9 +510,8 @@ namespace Lanrora.LaunchUtils.Launcher
         }
 
         /// <summary>
-        /// Loops until content is returned, the launch is cancelled, or a CommsError propagates. A
-        /// RetryException or any other exception keeps retrying with no cap. Other exceptions reuse
-        /// the last retrySpan, so with the initial zero span they retry at once.
+        /// Loops until content is returned, the launch is cancelled, or an exception other than a
+        /// RetryException propagates. A RetryException keeps retrying with no cap.
         /// </summary>
         public string GetICAFileRetryLoop(IICAProvider icastore, global::LaunchUtils.IcaFetchContext icaFetchContext,
             out string url, out string originalIcaContent)
@@ -620,6 +623,7 @@ namespace Lanrora.LaunchUtils.Launcher
                 catch (Exception ex)
                 {
                     Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: exception in {0}", ex);
+                    throw;
                 }
 
                 Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: retrying in {0}", retryEx1.retrySpan);

@@ -183,23 +183,20 @@ namespace Lanrora.LaunchUtils.Reconnection
         /// </summary>
         private void ProcessReconnectRequest(int sessionId)
         {
-            // Every exit path, including early returns and exceptions, reaches the finally block
-            // that clears the in-progress marker.
+            // Every exit path, including early returns and exceptions, reaches the finally block,
+            // which clears the in-progress marker only when this request set it.
+            bool registered = false;
             try
             {
                 Tracer.Launch.Trace($"Processing reconnect request for session: {sessionId}");
 
-                // Check for duplicate reconnections
-                if (_activeReconnections.ContainsKey(sessionId))
+                // Check for duplicate reconnections and register reconnection in progress
+                registered = _activeReconnections.TryAdd(sessionId, DateTime.UtcNow);
+                if (!registered)
                 {
                     Tracer.Launch.Trace($"Reconnection already in progress for session: {sessionId}");
-                    // The check and the TryAdd below are separate steps. Two requests arriving
-                    // together can both pass the check, and a losing TryAdd is not tested.
                     return;
                 }
-
-                // Register reconnection in progress
-                _activeReconnections.TryAdd(sessionId, DateTime.UtcNow);
 
                 // Get session context
                 var sessionContext = GetSessionContext(sessionId);
@@ -260,7 +257,10 @@ namespace Lanrora.LaunchUtils.Reconnection
             finally
             {
                 // Remove reconnect processing state
-                _activeReconnections.TryRemove(sessionId, out _);
+                if (registered)
+                {
+                    _activeReconnections.TryRemove(sessionId, out _);
+                }
             }
         }
 
