@@ -1,7 +1,5 @@
-using System.Collections;
 using System.Runtime.InteropServices;
 
-using Lanrora.LaunchUtils;
 using Lanrora.LaunchUtils.CCM;
 using Lanrora.Logger;
 

@@ -1,7 +1,3 @@
-using Lanrora.Logger;
-using Lanrora.Model;
-using System.IO;
-
 namespace Lanrora.LaunchUtils
 {
     /// <summary>

@@ -1,7 +1,4 @@
-using Microsoft.Win32;
 using System;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.NetworkInformation;
 
 namespace Lanrora.LaunchUtils
 {

@@ -1,7 +1,5 @@
 using Lanrora;
-using Lanrora.BaseClassLibrary;
 using Lanrora.BaseClassLibrary.CustomException;
-using Lanrora.BaseClassLibrary.Shims;
 using Lanrora.LaunchUtils.CCM;
 using Lanrora.Logger;
 using System;

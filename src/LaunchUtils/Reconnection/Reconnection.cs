@@ -1,5 +1,4 @@
 using Lanrora.Model;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 

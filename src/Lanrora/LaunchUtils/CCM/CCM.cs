@@ -4,9 +4,7 @@ using System.Reflection;
 
 namespace Lanrora.LaunchUtils.CCM {
 using Lanrora.BaseClassLibrary.AADSSO;
-using Lanrora.BaseClassLibrary.Shims;
 using Lanrora.Logger;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// Every SDK call is serialized on lockObject. Most failures are logged and returned as codes

@@ -1,4 +1,3 @@
-using Lanrora.Logger;
 using System;
 using System.Runtime.InteropServices;
 using System.Security;

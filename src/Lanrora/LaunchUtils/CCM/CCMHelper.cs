@@ -3,10 +3,7 @@ using System.Collections.Generic;
 
 namespace Lanrora.LaunchUtils.CCM {
 using Lanrora.Logger;
-using Lanrora.Model;
-using System.Collections;
 using System.Runtime.InteropServices;
-using static Lanrora.LaunchUtils.CCM.CCMHelper;
 
 public class CCMHelper
 {

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Lanrora.BaseClassLibrary.CustomException;
 using Lanrora.Logger;
-using Lanrora.LaunchUtils.CCM;
 using Lanrora.LaunchUtils.Utils;
 using LaunchUtils.Reconnection;
 

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
-using System.Security.Principal;
 using System.Threading;
 using System.Linq;
 using Lanrora.Model;

@@ -1,11 +1,5 @@
-using Lanrora.LaunchUtils.CCM;
-using Lanrora.LaunchUtils.PersistentICA;
-using Lanrora.LaunchUtils.Reconnection;
 using Lanrora.Model;
-using Lanrora.Logger;
 using LaunchUtils;
-using LaunchUtils.Launcher;
-using LaunchUtils.Reconnection;
 using System;
 using System.Collections.Generic;
 

@@ -1,11 +1,3 @@
-using Lanrora.LaunchUtils.PersistentICA;
-using Lanrora.Model;
-using Lanrora.Logger;
-using Lanrora.LaunchUtils.CCM;
-using LaunchUtils.Reconnection;
-using LaunchUtils.Launcher;
-using Lanrora.LaunchUtils.Reconnection;
-
 namespace Lanrora.LaunchUtils.PersistentICA
 {
     /// <summary>
