@@ -255,7 +255,7 @@ namespace LaunchUtils.Reconnection
                     LaunchUrl = context.Resource.IcaLaunchUrl.ToString(),
                     IsRequestForPreLaunch = false,
                     TransactionId = transactionId,
-                    LaunchId = (uint)0,
+                    LaunchId = 0,
                     UpdateLaunchBox = null,
                     IsLaunchCancelled = () => false
                 };

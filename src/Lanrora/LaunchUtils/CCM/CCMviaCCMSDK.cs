@@ -241,25 +241,25 @@ namespace Lanrora.LaunchUtils.CCM
                     break;
                 case CCMCLEventError.CCM_ConnectionLeaseEvent_TelemetryLaunch_Succeeded:
                     Tracer.ConnectionLeasing.Trace(correlationId + ": Telemetry launch succeeded.");
-                    LaunchTypeEventArgs arg1 = new LaunchTypeEventArgs();
-                    arg1.launchType = LaunchTypeEventArgs.LaunchTypeEvent.TelemetryLaunchSucceeded;
-                    arg1.errorCode = string.Empty;
-                    LaunchHandler launchHandler1 = LaunchHandler.GetLaunchHandler(resourceId);
-                    if (launchHandler1 != null)
+                    LaunchTypeEventArgs succeededArgs = new LaunchTypeEventArgs();
+                    succeededArgs.launchType = LaunchTypeEventArgs.LaunchTypeEvent.TelemetryLaunchSucceeded;
+                    succeededArgs.errorCode = string.Empty;
+                    LaunchHandler succeededHandler = LaunchHandler.GetLaunchHandler(resourceId);
+                    if (succeededHandler != null)
                     {
-                        launchHandler1.RaiseEvent(arg1);
+                        succeededHandler.RaiseEvent(succeededArgs);
                     }
                     break;
 
                 case CCMCLEventError.CCM_ConnectionLeaseEvent_TelemetryLaunch_Failed:
                     Tracer.ConnectionLeasing.Trace(correlationId + ": Telemetry launch failed.");
-                    LaunchTypeEventArgs arg2 = new LaunchTypeEventArgs();
-                    arg2.launchType = LaunchTypeEventArgs.LaunchTypeEvent.TelemetryLaunchFailed;
-                    arg2.errorCode = errorId.ToString();
-                    LaunchHandler launchHandler2 = LaunchHandler.GetLaunchHandler(resourceId);
-                    if (launchHandler2 != null)
+                    LaunchTypeEventArgs failedArgs = new LaunchTypeEventArgs();
+                    failedArgs.launchType = LaunchTypeEventArgs.LaunchTypeEvent.TelemetryLaunchFailed;
+                    failedArgs.errorCode = errorId.ToString();
+                    LaunchHandler failedHandler = LaunchHandler.GetLaunchHandler(resourceId);
+                    if (failedHandler != null)
                     {
-                        launchHandler2.RaiseEvent(arg2);
+                        failedHandler.RaiseEvent(failedArgs);
                     }
                     break;
 
@@ -270,10 +270,10 @@ namespace Lanrora.LaunchUtils.CCM
             // becomes a large value that is only acted on if such a box is registered.
             if (ProgressUIHandler.Contains((uint)launchBoxId))
             {
-                var progressUIHandler1 = ProgressUIHandler.Get((uint)launchBoxId);
-                CLResolutionEventArgs args1 = new CLResolutionEventArgs();
-                args1.state = dismissBox ? CLResolutionEventArgs.CLResolutionState.Success : CLResolutionEventArgs.CLResolutionState.NotResolved;
-                progressUIHandler1?.RaiseEvent(args1);
+                var progressUIHandler = ProgressUIHandler.Get((uint)launchBoxId);
+                CLResolutionEventArgs resolutionArgs = new CLResolutionEventArgs();
+                resolutionArgs.state = dismissBox ? CLResolutionEventArgs.CLResolutionState.Success : CLResolutionEventArgs.CLResolutionState.NotResolved;
+                progressUIHandler?.RaiseEvent(resolutionArgs);
             }
             LaunchHandler launchHandler = null;
             // The launch handler is looked up only when a launch or reconnect is needed. If no
@@ -286,19 +286,19 @@ namespace Lanrora.LaunchUtils.CCM
             if (shouldLaunchIca && launchHandler != null)
             {
                 Tracer.ConnectionLeasing.Trace(correlationId + ":Raising an event to initiate ICA Launch");
-                LaunchTypeEventArgs arg3 = new LaunchTypeEventArgs();
-                arg3.launchType = LaunchTypeEventArgs.LaunchTypeEvent.launchIca;
-                launchHandler.RaiseEvent(arg3);
+                LaunchTypeEventArgs launchIcaArgs = new LaunchTypeEventArgs();
+                launchIcaArgs.launchType = LaunchTypeEventArgs.LaunchTypeEvent.launchIca;
+                launchHandler.RaiseEvent(launchIcaArgs);
             }
             // shouldLaunchIca and shouldReconnect are never both set by the switch, so at most one
             // of these two events is raised.
             if (shouldReconnect && launchHandler != null)
             {
                 Tracer.ConnectionLeasing.Trace(correlationId + ":Raising an event to initiate reconnect to workspace");
-                LaunchTypeEventArgs arg3 = new LaunchTypeEventArgs();
-                arg3.launchType = LaunchTypeEventArgs.LaunchTypeEvent.launchWorkSpcaeReconnect;
-                arg3.errorCode = errorId.ToString();
-                launchHandler.RaiseEvent(arg3);
+                LaunchTypeEventArgs reconnectArgs = new LaunchTypeEventArgs();
+                reconnectArgs.launchType = LaunchTypeEventArgs.LaunchTypeEvent.launchWorkSpcaeReconnect;
+                reconnectArgs.errorCode = errorId.ToString();
+                launchHandler.RaiseEvent(reconnectArgs);
             }
         }
         public void OnAADSSOnEvent(IntPtr CCMAzureADSSOnEventContext, Int32 CLSessionID, Int32 CCMSessionID, CCMClientAADSSOEventID CCMAzureADSSOnEventID, int errorCode, String pAzureDeviceId)
@@ -307,7 +307,7 @@ namespace Lanrora.LaunchUtils.CCM
             // The event args are built before the event type is checked, but they are only used in
             // the ReadyForAADSSOnInfo branch.
             AADSSOCCMEventArgs evt = new AADSSOCCMEventArgs(pAzureDeviceId, CCMSessionID);
-            Tracer.AADSSO.Trace($"OnAADSSOnEvent() called. CCMSessionID:{(object)CCMSessionID}, CCMClientAADSSOEventID:{(object)CCMAzureADSSOnEventID}, errorCode:{(object)errorCode}, AzureDeviceID:{(object)pAzureDeviceId}.");
+            Tracer.AADSSO.Trace($"OnAADSSOnEvent() called. CCMSessionID:{CCMSessionID}, CCMClientAADSSOEventID:{CCMAzureADSSOnEventID}, errorCode:{errorCode}, AzureDeviceID:{pAzureDeviceId}.");
             // Popping removes the handler for this session in both branches, so each session's SSO
             // handler is used at most once. A later ReadyForAADSSOnInfo event for the same session
             // finds no handler and returns.
@@ -500,13 +500,13 @@ namespace Lanrora.LaunchUtils.CCM
             {
                 case CCMApplicationEventID.CCMApplicationEvent_Launch:
                     Tracer.Launch.Trace("CCMApplicationEvent_Launch received....");
-                    CCMICAApplication application1;
+                    CCMICAApplication application;
 
                     // Application details are fetched only for Launch events. A failed fetch is
                     // skipped without logging.
-                    if (CCMGetApplicationInfo(CCMApplicationID, out application1) == (Int32)HRESULT.S_OK)
+                    if (CCMGetApplicationInfo(CCMApplicationID, out application) == (Int32)HRESULT.S_OK)
                     {
-                        Tracer.Launch.Trace("Application Name: " + application1.FriendlyName + ", Title: " + application1.Title);
+                        Tracer.Launch.Trace("Application Name: " + application.FriendlyName + ", Title: " + application.Title);
                     }
                     break;
                 case CCMApplicationEventID.CCMApplicationEvent_Terminate:
@@ -537,7 +537,6 @@ namespace Lanrora.LaunchUtils.CCM
             }
             try
             {
-                application = new CCMICAApplication();
                 application = (CCMICAApplication)Marshal.PtrToStructure(pApplication, typeof(CCMICAApplication));
 
             }
@@ -571,7 +570,7 @@ namespace Lanrora.LaunchUtils.CCM
             // reads it. A count of 0 gives an empty buffer. A count larger than the array length
             // makes the loop below throw an index error before any native call, and then neither
             // allocation is released.
-            GCHandle nameValuePairHandle = GCHandle.Alloc(new byte[Marshal.SizeOf(typeof(NameValuePair)) * (int)numberOfNameValuePair], GCHandleType.Pinned);
+            GCHandle nameValuePairHandle = GCHandle.Alloc(new byte[Marshal.SizeOf(typeof(NameValuePair)) * numberOfNameValuePair], GCHandleType.Pinned);
 
             //Copy to unmanaged memory
             for (int i = 0; i < numberOfNameValuePair; i++)

@@ -456,7 +456,7 @@ namespace Lanrora.LaunchUtils.Launcher
                     }
                     catch (Exception ex)
                     {
-                        Tracer.Launch.Error("Failed to update ICA file with EUEM timestamps with Exception :" + ex.Message.ToString());
+                        Tracer.Launch.Error("Failed to update ICA file with EUEM timestamps with Exception :" + ex.Message);
                     }
 
                 }
@@ -525,10 +525,9 @@ namespace Lanrora.LaunchUtils.Launcher
             };
             // The first pass sleeps zero and sends a null retry key. Later passes use the key and
             // wait time from the server's last RetryException.
-            var retryEx1 = retryEx;
             while (true)
             {
-                Thread.Sleep(retryEx1.retrySpan);
+                Thread.Sleep(retryEx.retrySpan);
                 // Cancellation is checked only after each sleep, so a long retry span delays
                 // noticing it.
                 if (icaFetchContext.IsLaunchCancelled.Invoke())
@@ -545,7 +544,7 @@ namespace Lanrora.LaunchUtils.Launcher
 
                     originalIcaContent = null;
                     var icaFileContents = icastore?.GetICAFile(
-                        icaFetchContext.LaunchUrl, retryEx1.retryKey, true, ref url,
+                        icaFetchContext.LaunchUrl, retryEx.retryKey, true, ref url,
                         icaFetchContext.IsRequestForPreLaunch,
                         icaFetchContext.TransactionId);
                     originalIcaContent = icaFileContents;
@@ -584,7 +583,7 @@ namespace Lanrora.LaunchUtils.Launcher
                 }
                 catch (RetryException retry)
                 {
-                    retryEx1 = retry;
+                    retryEx = retry;
                     Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: retrying due to RetryException with key: {0}, reason: {1} ", retry.retryKey, retry.retryReason);
                     if (retry.retryReason != null && retry.retryReason.Equals(RETRY_REASON_AWAITING_REGISTRATION, StringComparison.OrdinalIgnoreCase))
                     {
@@ -607,8 +606,8 @@ namespace Lanrora.LaunchUtils.Launcher
                     resourceUnavailableAttempt++;
                     Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: retrying due to possible bogus ResourceUnavailable error");
                     Log.Write(EventLogEntryType.Warning, "Retrying application launch due to possible transient ResourceUnavailable error. Attempt {0} of {1}. Application id: {2}", resourceUnavailableAttempt, RESOURCE_UNAVAILABLE_MAX_ATTEMPTS, icaFetchContext.LaunchUrl);
-                    retryEx1 = new RetryException();
-                    retryEx1.retrySpan = TimeSpan.FromSeconds(RESOURCE_UNAVAILABLE_RETRY_WAIT_SECONDS);
+                    retryEx = new RetryException();
+                    retryEx.retrySpan = TimeSpan.FromSeconds(RESOURCE_UNAVAILABLE_RETRY_WAIT_SECONDS);
                 }
                 catch (CommsError ex)
                 {
@@ -625,7 +624,7 @@ namespace Lanrora.LaunchUtils.Launcher
                     throw;
                 }
 
-                Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: retrying in {0}", retryEx1.retrySpan);
+                Tracer.Launch.Trace(TraceKind.Info, "GetICAFileRetryLoop: retrying in {0}", retryEx.retrySpan);
             }
 
         }
