@@ -214,7 +214,7 @@ namespace Lanrora.LaunchUtils.CCM
             switch (CCMEventID)
             {
                 case CCMCLEventError.CCM_ConnectionLeaseEvent_LeaseLaunchFailed:
-                    if(errorId == 3006)
+                    if(errorId == (int)CCMCLClientError.CLIENT_ERROR_CONNECTIONLEASE_EXPIRED)
                     {
                         shouldReconnect = true;
                     }
@@ -225,7 +225,7 @@ namespace Lanrora.LaunchUtils.CCM
                     dismissBox = true;
                     break;
                 case CCMCLEventError.CCM_ConnectionLeaseEvent_VSR_DENY:
-                    if(errorId != 3006)
+                    if(errorId != (int)CCMCLClientError.CLIENT_ERROR_CONNECTIONLEASE_EXPIRED)
                     {
                         shouldLaunchIca = true;
                         dismissBox = true;
