@@ -25,9 +25,9 @@ public class CCMHelper
         try
         {
             IntPtr ptr = IntPtr.Zero;
-            ulong sizeOfPtr = 0;
+            ulong count = 0;
 
-            int result = EnumerateAppsOrSessions(out sizeOfPtr, out ptr);
+            int result = EnumerateAppsOrSessions(out count, out ptr);
             // The stride is the marshaled size, which can differ from the managed size. For
             // example, with a 40-byte T, the element at index 3 is read at offset 120.
             int structureSize = Marshal.SizeOf(typeof(T));
@@ -36,7 +36,7 @@ public class CCMHelper
             {
                 // The unsigned count is cast to int, so this code relies on it staying below
                 // int.MaxValue.
-                for (int i = 0; i < (int)sizeOfPtr; ++i)
+                for (int i = 0; i < (int)count; ++i)
                 {
                     // PtrToStructure copies the data, so the returned values do not depend on the
                     // native buffer afterwards.
